@@ -108,8 +108,8 @@ internal static class PrivateRuntime {
         NoLinks(target); string path = Path.Combine(target, "selona-runtime.json"); if (!File.Exists(path)) return false;
         try {
             var manifest = Serializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(path));
-            if ((string)manifest["sourceSha256"] != "1da1b7934a8888d7156d4a86b893284f27e066001d2bc009338cb354ce2246e3"
-                || (string)manifest["version"] != "3.13.16") return false;
+            if ((string)manifest["sourceSha256"] != BootstrapConfig.PythonSha256
+                || (string)manifest["version"] != BootstrapConfig.PythonVersion) return false;
             var files = (Dictionary<string, object>)manifest["files"];
             foreach (var file in files) {
                 string child = FileBelow(target, file.Key); NoLinks(child);
@@ -130,7 +130,7 @@ internal static class PrivateRuntime {
         foreach (string file in Directory.GetFiles(target, "*", SearchOption.AllDirectories)) {
             if (!file.Contains("\\__pycache__\\") && !file.EndsWith(".pyc", StringComparison.OrdinalIgnoreCase)) files.Add(file.Substring(target.Length + 1), BootstrapCore.Hash(File.ReadAllBytes(file)));
         }
-        var manifest = new Dictionary<string, object> { { "sourceSha256", "1da1b7934a8888d7156d4a86b893284f27e066001d2bc009338cb354ce2246e3" }, { "version", "3.13.16" }, { "files", files } };
+        var manifest = new Dictionary<string, object> { { "sourceSha256", BootstrapConfig.PythonSha256 }, { "version", BootstrapConfig.PythonVersion }, { "files", files } };
         File.WriteAllText(Path.Combine(target, "selona-runtime.json"), Serializer().Serialize(manifest));
     }
     internal static void RequireEnsurepip(string target) {

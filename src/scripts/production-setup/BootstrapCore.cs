@@ -96,8 +96,8 @@ internal static class BootstrapCore {
  internal static void ExtractShell(string package) {
   foreach(string entry in new string[]{"exe","json"}) {
    byte[] data; using(Stream input=Assembly.GetExecutingAssembly().GetManifestResourceStream("Selona.Shell."+entry)) using(MemoryStream copy=new MemoryStream()) { Require(input!=null,"APP_SHELL_PAYLOAD"); input.CopyTo(copy); data=copy.ToArray(); }
-   Require(Hash(data)==(entry=="exe"?"c626950d3413b2967cc2793407f9740eaf9d69b95620463ceb7b7092d15e25e9":"7caae3a7b8949e87c41c68def4ae3d72b04e57ee0783283b5b798ac7eab448a3"),"APP_SHELL_PAYLOAD");
-   Require(entry=="exe"?data.LongLength==3482192:data.Length<=16384,"APP_SHELL_PAYLOAD");
+   Require(Hash(data)==(entry=="exe"?BootstrapConfig.ShellSha256:BootstrapConfig.ShellRecordSha256),"APP_SHELL_PAYLOAD");
+   Require(entry=="exe"?data.LongLength==BootstrapConfig.ShellSize:data.Length<=16384,"APP_SHELL_PAYLOAD");
    string path=Path.Combine(package,"installer",entry=="exe"?"selona-shell.exe":"shell.json"); PrivateRuntime.NoLinks(path); using(FileStream output=new FileStream(path,FileMode.CreateNew)) output.Write(data,0,data.Length);
   }
  }
