@@ -44,11 +44,11 @@ internal static class PrivateRuntime {
         return path;
     }
     internal static void NoLinks(string path) {
-        var li = new DirectoryInfo(Path.GetFullPath(path));
-        while (li != null) {
-            if (Directory.Exists(li.FullName) || File.Exists(li.FullName))
-                Require((File.GetAttributes(li.FullName) & FileAttributes.ReparsePoint) == 0, "RUNTIME_PATH");
-            li = li.Parent;
+        var current = new DirectoryInfo(Path.GetFullPath(path));
+        while (current != null) {
+            if (Directory.Exists(current.FullName) || File.Exists(current.FullName))
+                Require((File.GetAttributes(current.FullName) & FileAttributes.ReparsePoint) == 0, "RUNTIME_PATH");
+            current = current.Parent;
         }
     }
     private static string LongName(string value) { return value.Contains("|") ? value.Substring(value.IndexOf('|') + 1) : value; }
@@ -68,10 +68,10 @@ internal static class PrivateRuntime {
             Directory.CreateDirectory(cabinets); Directory.CreateDirectory(files);
             int count = 0;
             Rows(db, "SELECT `Cabinet` FROM `Media`", media => {
-                string m = Field(media, 1); Require(m.StartsWith("#"), "RUNTIME_CABINET"); m = m.Substring(1);
-                string cab = FileBelow(cabinets, "payload-" + (count++) + ".cab"); Require(!m.Contains("'"), "RUNTIME_CABINET");
+                string name = Field(media, 1); Require(name.StartsWith("#"), "RUNTIME_CABINET"); name = name.Substring(1);
+                string cab = FileBelow(cabinets, "payload-" + (count++) + ".cab"); Require(!name.Contains("'"), "RUNTIME_CABINET");
                 bool found = false;
-                Rows(db, "SELECT `Data` FROM `_Streams` WHERE `Name`='" + m + "'", stream => {
+                Rows(db, "SELECT `Data` FROM `_Streams` WHERE `Name`='" + name + "'", stream => {
                     Require(!found, "RUNTIME_CABINET"); found = true;
                     using (var output = new FileStream(cab, FileMode.CreateNew)) {
                         var buffer = new byte[65536];
