@@ -8,6 +8,7 @@ using System.Net;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
@@ -101,10 +102,10 @@ internal static class BootstrapCore {
    string path=Path.Combine(package,"installer",entry=="exe"?"selona-shell.exe":"shell.json"); PrivateRuntime.NoLinks(path); using(FileStream output=new FileStream(path,FileMode.CreateNew)) output.Write(data,0,data.Length);
   }
  }
- internal static async System.Threading.Tasks.Task DownloadPython(string destination,string name,string url,string sha256) {
-  System.Net.ServicePointManager.SecurityProtocol=SecurityProtocolType.Tls12;
+ internal static async Task DownloadPython(string destination,string name,string url,string sha256) {
+  ServicePointManager.SecurityProtocol=SecurityProtocolType.Tls12;
   HashSet<string> allowed=new HashSet<string>{"core.msi","exe.msi","lib.msi","tcltk.msi"}; Require(allowed.Contains(name) && url=="https://www.python.org/ftp/python/3.13.16/amd64/"+name,"RUNTIME_SOURCE");
-  Uri uri=new Uri(url); HttpWebRequest request=(HttpWebRequest)WebRequest.Create(uri); request.AllowAutoRedirect=false; request.Timeout=60000; request.ReadWriteTimeout=60000;
+  HttpWebRequest request=(HttpWebRequest)WebRequest.Create(new Uri(url)); request.AllowAutoRedirect=false; request.Timeout=60000; request.ReadWriteTimeout=60000;
   using(HttpWebResponse response=(HttpWebResponse)(await Bounded(request.GetResponseAsync(),request))) {
    Require(response.StatusCode==HttpStatusCode.OK && response.ContentLength>0 && response.ContentLength<60L*1024*1024,"RUNTIME_DOWNLOAD");
    using(Stream input=response.GetResponseStream()) using(FileStream output=new FileStream(destination,FileMode.CreateNew)) {
@@ -115,11 +116,11 @@ internal static class BootstrapCore {
   }
   Require(Hash(File.ReadAllBytes(destination))==sha256,"RUNTIME_HASH");
  }
- static async System.Threading.Tasks.Task<T> Bounded<T>(System.Threading.Tasks.Task<T> operation,HttpWebRequest request) {
-  if(await System.Threading.Tasks.Task.WhenAny(operation,System.Threading.Tasks.Task.Delay(60000))!=operation){request.Abort();throw new SetupFailure("DOWNLOAD_TIMEOUT");}
+ static async Task<T> Bounded<T>(Task<T> operation,HttpWebRequest request) {
+  if(await Task.WhenAny(operation,Task.Delay(60000))!=operation){request.Abort();throw new SetupFailure("DOWNLOAD_TIMEOUT");}
   return await operation;
  }
- internal static System.Threading.Tasks.Task<string> EnsurePython(string work,Action<string> progress) {
+ internal static Task<string> EnsurePython(string work,Action<string> progress) {
   string destination=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"LANREVO","runtime","python313");
   return PrivateRuntime.Provision(work,destination,progress);
  }
